@@ -76,6 +76,7 @@ namespace Chat80CustomInstaller
 			obrisiShortcut("Start Chat80.url");
 			obrisiShortcut("Installation notes.url");
 			obrisiShortcut("Automatic login sample.url");
+			obrisiShortcut("Direct room access sample.url");
 			obrisiShortcut("Chat80 Administration.url");
 
 			base.Uninstall (savedState);

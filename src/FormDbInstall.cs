@@ -741,6 +741,8 @@ namespace Chat80CustomInstaller
                     // Upgrade has no steps, so the dialog stays open without changes.
                     return;
 				}
+				// Mono ignores Close on a disabled form.
+				this.Enabled = true;
 				this.Close();
 			}
 			catch(Exception exc)
