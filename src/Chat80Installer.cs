@@ -94,8 +94,10 @@ namespace Chat80CustomInstaller
 				string cmd = "cacls.exe";
 				// /E edits the existing ACL instead of replacing it, and /G grants the user that
 				// right. The process is not awaited, so failures only reach the console and setup
-				// continues.
-				Process.Start(cmd, "\"" + direktoriji + "\"" + " /E /G " + korisnik + ":" + dozvola);
+				// continues; only its handle is released.
+				using (Process.Start(cmd, "\"" + direktoriji + "\"" + " /E /G " + korisnik + ":" + dozvola))
+				{
+				}
 			} 
 			catch (Exception ex) 
 			{
@@ -129,7 +131,7 @@ namespace Chat80CustomInstaller
 				// the system ANSI code page.
 				sw = new StreamWriter(Path.Combine(this.startMenuFolder, name), false, System.Text.Encoding.Default);
 
-				string chat80url = "[InternetShortcut ]\r\nURL=" + url;
+				string chat80url = "[InternetShortcut]\r\nURL=" + url;
 
 				sw.Write(chat80url);
                 sw.Flush();

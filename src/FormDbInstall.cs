@@ -79,11 +79,12 @@ namespace Chat80CustomInstaller
             if (cboSqlServers.Text == string.Empty || cboSqlServers.Text == "")
                 return;
 
+            SqlConnection connection = null;
             try
             {
                 this.Cursor = Cursors.WaitCursor;
 
-                SqlConnection connection = new SqlConnection(createConStr("master"));
+                connection = new SqlConnection(createConStr("master"));
                 // sp_databases is run as the command text on master, and its DATABASE_NAME column
                 // fills the list.
                 SqlCommand command = new SqlCommand("sp_databases", connection);
@@ -103,6 +104,8 @@ namespace Chat80CustomInstaller
             }
             finally
             {
+                if (connection != null)
+                    connection.Close();
                 this.Cursor = Cursors.Default;
             }
         }
@@ -383,15 +386,16 @@ namespace Chat80CustomInstaller
 			}
 			catch(SqlException)
 			{
-				action = EDatabaseActions.Install;
+				throw;
 			}
 			catch(Exception)
 			{
-				action = EDatabaseActions.Install;
+				throw;
 			}
 			finally
 			{				
-				con.Close();
+				if (con != null)
+					con.Close();
 			}
 
 			return action;

@@ -11,11 +11,11 @@ namespace Chat80CustomInstaller.Tests
 {
 	public class FormDbInstallTests
 	{
-		static readonly string ConnectionString = "Server=127.0.0.1; UID=" + DialogDriver.Login + "; PWD=" + DialogDriver.Password + "; Database=Chat80";
+		static readonly string ConnectionString = "Server=127.0.0.1; UID=" + DialogDriver.Login + "; PWD=" + DialogDriver.Password + "; Database=";
 
-		static object Query(string sql)
+		static object Query(string sql, string database = "Chat80")
 		{
-			using (SqlConnection connection = new SqlConnection(ConnectionString))
+			using (SqlConnection connection = new SqlConnection(ConnectionString + database))
 			{
 				connection.Open();
 				return new SqlCommand(sql, connection).ExecuteScalar();
@@ -30,12 +30,13 @@ namespace Chat80CustomInstaller.Tests
 				+ "," + Query("SELECT Name FROM tDbInfo") + " " + Query("SELECT Version FROM tDbInfo");
 		}
 
-		/// <summary>Install with the database name left empty.</summary>
-		static bool Install(List<string> captions)
+		/// <summary>Install, by default with the database name left empty.</summary>
+		static bool Install(List<string> captions, string database = "")
 		{
 			return DialogDriver.Run(delegate(FormDbInstall form)
 			{
 				DialogDriver.SignIn(form, DialogDriver.Password);
+				DialogDriver.Get<ComboBox>(form, "cboDatabases").Text = database;
 				DialogDriver.Click(form, "btnInstall_Click");
 			}, captions);
 		}
@@ -77,6 +78,14 @@ namespace Chat80CustomInstaller.Tests
 			}, captions);
 			Assert.Contains("Chat80", databases);
 			Assert.Contains("master", databases);
+
+			// An existing database without the version table is not the product's: the error
+			// shows and nothing is installed into it.
+			Query("CREATE DATABASE [Notes]", "master");
+			Query("CREATE TABLE tNotes (Note nvarchar(50))", "Notes");
+			Assert.False(Install(captions, "Notes"));
+			Assert.Equal(new[] { "Error" }, captions);
+			Assert.Throws<SqlException>(() => Query("SELECT COUNT(*) FROM tDbInfo", "Notes"));
 		}
 
 		[Fact]

@@ -65,7 +65,7 @@ namespace Chat80CustomInstaller.Tests
 				form => DialogDriver.Click(form, "btnCancel_Click"), new List<string>());
 
 			foreach (KeyValuePair<string, string> shortcut in Shortcuts)
-				Assert.Equal("[InternetShortcut ]\r\nURL=" + shortcut.Value,
+				Assert.Equal("[InternetShortcut]\r\nURL=" + shortcut.Value,
 					File.ReadAllText(Path.Combine(StartMenu, shortcut.Key)).TrimStart('\uFEFF'));
 			foreach (string folder in new string[] { "data", "log" })
 			{
@@ -88,7 +88,7 @@ namespace Chat80CustomInstaller.Tests
 		public void UninstallRemovesEveryShortcut()
 		{
 			foreach (string name in Shortcuts.Keys)
-				File.WriteAllText(Path.Combine(StartMenu, name), "[InternetShortcut ]");
+				File.WriteAllText(Path.Combine(StartMenu, name), "[InternetShortcut]");
 
 			Create("chat80", Path.GetTempPath()).Uninstall(new Hashtable());
 
