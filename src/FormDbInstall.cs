@@ -76,7 +76,7 @@ namespace Chat80CustomInstaller
         {
             cboDatabases.Items.Clear();
             // Without a server name there is nothing to query, so the list stays empty.
-            if (cboSqlServers.Text == string.Empty || cboSqlServers.Text == "")
+            if (cboSqlServers.Text == string.Empty)
                 return;
 
             SqlConnection connection = null;
@@ -141,7 +141,7 @@ namespace Chat80CustomInstaller
 				// The script is split on every '#' character, so batch separators in Chat80.dat
 				// must be '#' and no statement may contain a literal '#'. Each piece runs as its
 				// own command on one connection, in file order.
-				string[] commands = script.Split(Convert.ToChar("#"));
+				string[] commands = script.Split('#');
 				foreach(string com in commands)
 				{
 					SqlCommand sqlCom = new SqlCommand(com, connection);
@@ -383,14 +383,6 @@ namespace Chat80CustomInstaller
 					action = EDatabaseActions.Install;
 				}
 				readerVersion.Close();
-			}
-			catch(SqlException)
-			{
-				throw;
-			}
-			catch(Exception)
-			{
-				throw;
 			}
 			finally
 			{				
