@@ -91,11 +91,10 @@ namespace Chat80CustomInstaller
 		{
 			try 
 			{
-				string cmd = "cacls.exe";
 				// /E edits the existing ACL instead of replacing it, and /G grants the user that
 				// right. The process is not awaited, so failures only reach the console and setup
 				// continues; only its handle is released.
-				using (Process.Start(cmd, "\"" + direktoriji + "\"" + " /E /G " + korisnik + ":" + dozvola))
+				using (Process.Start("cacls.exe", "\"" + direktoriji + "\"" + " /E /G " + korisnik + ":" + dozvola))
 				{
 				}
 			} 
@@ -131,9 +130,7 @@ namespace Chat80CustomInstaller
 				// the system ANSI code page.
 				sw = new StreamWriter(Path.Combine(this.startMenuFolder, name), false, System.Text.Encoding.Default);
 
-				string chat80url = "[InternetShortcut]\r\nURL=" + url;
-
-				sw.Write(chat80url);
+				sw.Write("[InternetShortcut]\r\nURL=" + url);
                 sw.Flush();
                 sw.Close();
 			}
